@@ -1,6 +1,9 @@
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Hl2Hud.Core), "HL2 HUD", "1.0.0", null)]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace Hl2Hud
 {
     /// <summary>

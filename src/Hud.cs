@@ -235,7 +235,7 @@ public class Hud
     // ---------- UI helpers ----------
     private static Vector2 V(float x, float y) => new(x, y);
 
-    private RectTransform Rt(string name, Transform parent, Vector2 anchor, Vector2 pivot, Vector2 pos, Vector2 size)
+    internal static RectTransform Rt(string name, Transform parent, Vector2 anchor, Vector2 pivot, Vector2 pos, Vector2 size)
     {
         var go = new GameObject(name);
         var rt = go.AddComponent<RectTransform>();
@@ -250,7 +250,7 @@ public class Hud
     }
 
     // A child that fills its parent.
-    private RectTransform Stretch(string name, Transform parent)
+    internal static RectTransform Stretch(string name, Transform parent)
     {
         var go = new GameObject(name);
         var rt = go.AddComponent<RectTransform>();
