@@ -9,13 +9,13 @@ namespace Hl2Hud;
 public class Hud
 {
     // HUD colours.
-    private static readonly Color Yellow = new(1f, 0.905f, 0.11f, 1f);
+    internal static readonly Color Yellow = new(1f, 0.905f, 0.11f, 1f);
     private static readonly Color Red = new(1f, 0.2f, 0.15f, 1f);
     private const float CanvasW = 1000f; // pixels
     private const float CanvasH = 560f;
-    private const float PanelH = 84f;
+    internal const float PanelH = 84f;
     private const float HealthW = 240f;
-    private const float Margin = 40f; // space between the panels and the canvas edge
+    internal const float Margin = 40f; // space between the panels and the canvas edge
     private GameObject _root;
     private RectTransform _canvasRt;
     private RectTransform _ammoPanel;

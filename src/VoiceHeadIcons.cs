@@ -10,7 +10,6 @@ namespace Hl2Hud;
 /// per speaker id, kept across frames and scene loads.</summary>
 internal class VoiceHeadIcons
 {
-    private static readonly Color Yellow = new(1f, 0.905f, 0.11f, 1f);
     private const float Px = 100f; // canvas px across an icon
 
     private sealed class Icon
@@ -77,7 +76,7 @@ internal class VoiceHeadIcons
         ic.Avatar = VoiceOverlay.Graphic<RawImage>(Hud.Stretch("Avatar", go.transform), _mat);
         ic.Mark = VoiceOverlay.Graphic<Image>(Hud.Stretch("Mark", go.transform), _mat);
         ic.Mark.sprite = Sprites.Panel(Px * 0.6f, Px * 0.3f, false);
-        ic.Mark.color = Yellow;
+        ic.Mark.color = Hud.Yellow;
         return ic;
     }
 }

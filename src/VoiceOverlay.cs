@@ -10,14 +10,12 @@ namespace Hl2Hud;
 /// canvas, so hiding the Hud hides them too.</summary>
 internal class VoiceOverlay
 {
-    private static readonly Color Yellow = new(1f, 0.905f, 0.11f, 1f);
     private static readonly Color Dim = new(1f, 0.905f, 0.11f, 0.35f);
     private const float RowW = 250f;
     private const float RowH = 40f;
-    // The Hud's health panel sits at 40 px from the bottom-left corner and is 84 px high; the
-    // first row starts 16 px above it.
-    private const float BaseX = 40f;
-    private const float BaseY = 140f;
+    // Level with the Hud's health panel, the first row 16 px above its top.
+    private const float BaseX = Hud.Margin;
+    private const float BaseY = Hud.Margin + Hud.PanelH + 16f;
     private const float BarW = 5f;
     private const float BarMaxH = 24f;
 
@@ -79,7 +77,7 @@ internal class VoiceOverlay
             row.Icon.texture = sp.Icon;
             row.Name.text = sp.Name;
             row.Level += (sp.Level - row.Level) * k;
-            var c = Color.Lerp(Dim, Yellow, row.Level);
+            var c = Color.Lerp(Dim, Hud.Yellow, row.Level);
             for (int b = 0; b < row.Bars.Length; b++)
             {
                 row.Shown[b] += (sp.Bands[b] - row.Shown[b]) * k;
@@ -111,7 +109,7 @@ internal class VoiceOverlay
         name.fontSize = 18;
         name.fontStyle = FontStyle.Bold;
         name.alignment = TextAnchor.MiddleLeft;
-        name.color = Yellow;
+        name.color = Hud.Yellow;
         name.horizontalOverflow = HorizontalWrapMode.Overflow;
         name.verticalOverflow = VerticalWrapMode.Overflow;
         for (int b = 0; b < row.Bars.Length; b++)
