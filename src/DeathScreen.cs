@@ -141,7 +141,7 @@ internal class DeathScreen
         _t = 0f;
         // The orbit offset at yaw θ is (sin θ, 0, cos θ), Unity's forward for that yaw, so adding
         // 180 places the camera behind the player.
-        _yaw = (head.eulerAngles.y + 180f); // start opposite the head's facing
+        _yaw = head.eulerAngles.y + 180f; // start opposite the head's facing
         _target = body != null ? body.position : head.position;
         // Start from the main camera's mask and add the avatar layer so the body is visible.
         int mask = Camera.main != null ? Camera.main.cullingMask : -1;

@@ -91,7 +91,7 @@ namespace Hl2Hud
                 var rm = Rig;
                 if (rm == null)
                     return false;
-                var h = rm.health as Health;
+                var h = rm.health;
                 if (h == null)
                     return false;
                 // Any one signal counts as dead. The max_Health > 0 guard stops a health component
@@ -142,7 +142,7 @@ namespace Hl2Hud
                 var rm = _rm;   // no rig search: only the cached rig is recovered
                 if (rm == null)
                     return;
-                var h = rm.health as Health;
+                var h = rm.health;
                 if (h == null || !h.alive || h.curr_Health <= 0f)
                     return;
                 var pr = rm.physicsRig;
@@ -183,7 +183,7 @@ namespace Hl2Hud
                     var rm = Rig;
                     if (rm == null)
                         return;
-                    var h = rm.health as Health;
+                    var h = rm.health;
                     if (h == null)
                         return;
                     _ph = h.TryCast<Player_Health>();
@@ -279,7 +279,7 @@ namespace Hl2Hud
                 var rm = Rig;
                 if (rm == null)
                     return false;
-                var h = rm.health as Health;
+                var h = rm.health;
                 if (h == null)
                     return false;
                 cur = h.curr_Health;
@@ -329,7 +329,7 @@ namespace Hl2Hud
                 return null;
             }
 
-            var go = (GameObject)null;
+            GameObject go = null;
             try
             {
                 // The attached receiver's object is preferred; m_CurrentAttachedGO is only the
@@ -355,8 +355,6 @@ namespace Hl2Hud
                 c.Id = id;
                 c.Gun = LocateGun(go);              // null is a VALID memoized answer
             }
-            if (c.Gun == null)
-                return null;
             return c.Gun;
         }
 
@@ -410,7 +408,7 @@ namespace Hl2Hud
 
                 // Reserve is the inventory count for the cartridge of the loaded
                 // magazine, or the gun's default cartridge if there is none.
-                var cart = (CartridgeData)null;
+                CartridgeData cart = null;
                 var ms = gun.MagazineState;
                 if (ms != null)
                     cart = ms.cartridgeData;

@@ -137,7 +137,7 @@ namespace Hl2Hud
                         continue;
 
                     // --- cache and fill ----------------------------------------
-                    int id = (int)pid.SmallID;
+                    int id = pid.SmallID;
                     // One Speaker per SmallID, reused every poll and never removed here. Entries
                     // in output are these shared instances, so the next poll overwrites them.
                     if (!_cache.TryGetValue(id, out var sp))
