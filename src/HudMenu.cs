@@ -1,5 +1,4 @@
 using BoneLib.BoneMenu;
-using UnityEngine;
 
 namespace Hl2Hud
 {
@@ -15,74 +14,74 @@ namespace Hl2Hud
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void Build()
         {
-            var root = Page.Root.CreatePage("HL2 HUD", new Color(1f, 0.905f, 0.110f));
+            var root = Page.Root.CreatePage("HL2 HUD", Hud.Yellow);
 
             // The arguments after the colour are the current value, step, minimum and maximum. The
             // bounds limit the slider only; values edited in the config file are read by Core
             // without clamping.
-            root.CreateFloat("Distance", new Color(1f, 0.905f, 0.110f), Settings.Distance.Value, 0.05f, 0.3f, 3.0f,
+            root.CreateFloat("Distance", Hud.Yellow, Settings.Distance.Value, 0.05f, 0.3f, 3.0f,
                 v => { Settings.Distance.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Scale", new Color(1f, 0.905f, 0.110f), Settings.Scale.Value, 0.05f, 0.3f, 3.0f,
+            root.CreateFloat("Scale", Hud.Yellow, Settings.Scale.Value, 0.05f, 0.3f, 3.0f,
                 v => { Settings.Scale.Value = v; Settings.MarkDirty(); });
 
             // Offsets move in steps of 5 within ±400 horizontally and ±300 vertically. The voice
             // offsets further down use the same ranges.
-            root.CreateFloat("Health X", new Color(1f, 0.905f, 0.110f), Settings.HealthX.Value, 5f, -400f, 400f,
+            root.CreateFloat("Health X", Hud.Yellow, Settings.HealthX.Value, 5f, -400f, 400f,
                 v => { Settings.HealthX.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Health Y", new Color(1f, 0.905f, 0.110f), Settings.HealthY.Value, 5f, -300f, 300f,
+            root.CreateFloat("Health Y", Hud.Yellow, Settings.HealthY.Value, 5f, -300f, 300f,
                 v => { Settings.HealthY.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Ammo X", new Color(1f, 0.905f, 0.110f), Settings.AmmoX.Value, 5f, -400f, 400f,
+            root.CreateFloat("Ammo X", Hud.Yellow, Settings.AmmoX.Value, 5f, -400f, 400f,
                 v => { Settings.AmmoX.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Ammo Y", new Color(1f, 0.905f, 0.110f), Settings.AmmoY.Value, 5f, -300f, 300f,
+            root.CreateFloat("Ammo Y", Hud.Yellow, Settings.AmmoY.Value, 5f, -300f, 300f,
                 v => { Settings.AmmoY.Value = v; Settings.MarkDirty(); });
 
-            root.CreateFloat("Number Width", new Color(1f, 0.905f, 0.110f), Settings.NumW.Value, 0.05f, 0.4f, 1.5f,
+            root.CreateFloat("Number Width", Hud.Yellow, Settings.NumW.Value, 0.05f, 0.4f, 1.5f,
                 v => { Settings.NumW.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Number Height", new Color(1f, 0.905f, 0.110f), Settings.NumH.Value, 0.05f, 0.6f, 2.0f,
+            root.CreateFloat("Number Height", Hud.Yellow, Settings.NumH.Value, 0.05f, 0.6f, 2.0f,
                 v => { Settings.NumH.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Scanlines", new Color(1f, 0.905f, 0.110f), Settings.Scanlines.Value, 0.05f, 0f, 0.8f,
+            root.CreateFloat("Scanlines", Hud.Yellow, Settings.Scanlines.Value, 0.05f, 0f, 0.8f,
                 v => { Settings.Scanlines.Value = v; Settings.MarkDirty(); });
 
-            root.CreateBool("Death Screen", new Color(1f, 0.905f, 0.110f), Settings.DeathScreen.Value,
+            root.CreateBool("Death Screen", Hud.Yellow, Settings.DeathScreen.Value,
                 v => { Settings.DeathScreen.Value = v; Settings.MarkDirty(); });
-            root.CreateBool("Remove Vignette", new Color(1f, 0.905f, 0.110f), Settings.RemoveVignette.Value,
+            root.CreateBool("Remove Vignette", Hud.Yellow, Settings.RemoveVignette.Value,
                 v => { Settings.RemoveVignette.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Death Volume", new Color(1f, 0.905f, 0.110f), Settings.DeathVolume.Value, 0.1f, 0f, 1f,
+            root.CreateFloat("Death Volume", Hud.Yellow, Settings.DeathVolume.Value, 0.1f, 0f, 1f,
                 v => { Settings.DeathVolume.Value = v; Settings.MarkDirty(); });
             // At 0 the death screen starts on the same frame as the ragdoll, the first dead frame.
-            root.CreateFloat("Death Cam Delay", new Color(1f, 0.905f, 0.110f), Settings.DeathDelay.Value, 0.1f, 0f, 3f,
+            root.CreateFloat("Death Cam Delay", Hud.Yellow, Settings.DeathDelay.Value, 0.1f, 0f, 3f,
                 v => { Settings.DeathDelay.Value = v; Settings.MarkDirty(); });
             // A minimum of 1 is the closest the death camera can be set from this page.
-            root.CreateFloat("Death Cam Distance", new Color(1f, 0.905f, 0.110f), Settings.DeathCamDistance.Value, 0.25f, 1f, 6f,
+            root.CreateFloat("Death Cam Distance", Hud.Yellow, Settings.DeathCamDistance.Value, 0.25f, 1f, 6f,
                 v => { Settings.DeathCamDistance.Value = v; Settings.MarkDirty(); });
 
-            root.CreateBool("Voice Indicator", new Color(1f, 0.905f, 0.110f), Settings.VoiceIndicator.Value,
+            root.CreateBool("Voice Indicator", Hud.Yellow, Settings.VoiceIndicator.Value,
                 v => { Settings.VoiceIndicator.Value = v; Settings.MarkDirty(); });
-            root.CreateBool("Voice Show Self", new Color(1f, 0.905f, 0.110f), Settings.VoiceShowSelf.Value,
+            root.CreateBool("Voice Show Self", Hud.Yellow, Settings.VoiceShowSelf.Value,
                 v => { Settings.VoiceShowSelf.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Voice Flash Gain", new Color(1f, 0.905f, 0.110f), Settings.VoiceGain.Value, 0.2f, 0.2f, 4f,
+            root.CreateFloat("Voice Flash Gain", Hud.Yellow, Settings.VoiceGain.Value, 0.2f, 0.2f, 4f,
                 v => { Settings.VoiceGain.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Voice Size", new Color(1f, 0.905f, 0.110f), Settings.VoiceScale.Value, 0.1f, 0.5f, 2.5f,
+            root.CreateFloat("Voice Size", Hud.Yellow, Settings.VoiceScale.Value, 0.1f, 0.5f, 2.5f,
                 v => { Settings.VoiceScale.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Voice Opacity", new Color(1f, 0.905f, 0.110f), Settings.VoiceOpacity.Value, 0.05f, 0f, 1f,
+            root.CreateFloat("Voice Opacity", Hud.Yellow, Settings.VoiceOpacity.Value, 0.05f, 0f, 1f,
                 v => { Settings.VoiceOpacity.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Voice Spacing", new Color(1f, 0.905f, 0.110f), Settings.VoiceSpacing.Value, 2f, 0f, 40f,
+            root.CreateFloat("Voice Spacing", Hud.Yellow, Settings.VoiceSpacing.Value, 2f, 0f, 40f,
                 v => { Settings.VoiceSpacing.Value = v; Settings.MarkDirty(); });
-            root.CreateBool("Voice Head Icon", new Color(1f, 0.905f, 0.110f), Settings.VoiceHeadIcon.Value,
+            root.CreateBool("Voice Head Icon", Hud.Yellow, Settings.VoiceHeadIcon.Value,
                 v => { Settings.VoiceHeadIcon.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Voice Icon Size", new Color(1f, 0.905f, 0.110f), Settings.VoiceIconSize.Value, 0.02f, 0.08f, 0.6f,
+            root.CreateFloat("Voice Icon Size", Hud.Yellow, Settings.VoiceIconSize.Value, 0.02f, 0.08f, 0.6f,
                 v => { Settings.VoiceIconSize.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Voice Icon Height", new Color(1f, 0.905f, 0.110f), Settings.VoiceIconHeight.Value, 0.05f, 0.1f, 1.5f,
+            root.CreateFloat("Voice Icon Height", Hud.Yellow, Settings.VoiceIconHeight.Value, 0.05f, 0.1f, 1.5f,
                 v => { Settings.VoiceIconHeight.Value = v; Settings.MarkDirty(); });
 
-            root.CreateFloat("Voice X", new Color(1f, 0.905f, 0.110f), Settings.VoiceX.Value, 5f, -400f, 400f,
+            root.CreateFloat("Voice X", Hud.Yellow, Settings.VoiceX.Value, 5f, -400f, 400f,
                 v => { Settings.VoiceX.Value = v; Settings.MarkDirty(); });
-            root.CreateFloat("Voice Y", new Color(1f, 0.905f, 0.110f), Settings.VoiceY.Value, 5f, -300f, 300f,
+            root.CreateFloat("Voice Y", Hud.Yellow, Settings.VoiceY.Value, 5f, -300f, 300f,
                 v => { Settings.VoiceY.Value = v; Settings.MarkDirty(); });
 
             // HealthMaxOverride, NumberFont and DeathScreenHeadLocked have no control on this
             // page; they are set through the config file.
-            root.CreateBool("Always Show Ammo", new Color(1f, 0.905f, 0.110f), Settings.AlwaysAmmo.Value,
+            root.CreateBool("Always Show Ammo", Hud.Yellow, Settings.AlwaysAmmo.Value,
                 v => { Settings.AlwaysAmmo.Value = v; Settings.MarkDirty(); });
         }
     }
