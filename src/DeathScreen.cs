@@ -70,25 +70,25 @@ internal class DeathScreen
             _canvas.sortingOrder = 200;
             var crt = _canvasRt = _root.GetComponent<RectTransform>();
             var mat = Hud.MakeOverlayMaterial(); // draw on top of the scene
-            var go1 = new GameObject("View");
-            var vrt = go1.AddComponent<RectTransform>();
+            var viewGo = new GameObject("View");
+            var vrt = viewGo.AddComponent<RectTransform>();
             vrt.SetParent(crt, false);
             vrt.anchorMin = new Vector2(0f, 0f);
             vrt.anchorMax = new Vector2(1f, 1f);
             vrt.offsetMin = vrt.offsetMax = Vector2.zero;
-            _view = go1.AddComponent<UnityEngine.UI.RawImage>();
+            _view = viewGo.AddComponent<UnityEngine.UI.RawImage>();
             _view.texture = _rt;
             _view.raycastTarget = false;
             if (mat != null) _view.material = mat;
             // Added after View, so the tint draws over it; with no sprite the Image is a solid
             // quad of its colour.
-            var go2 = new GameObject("Red");
-            var rrt = go2.AddComponent<RectTransform>();
+            var redGo = new GameObject("Red");
+            var rrt = redGo.AddComponent<RectTransform>();
             rrt.SetParent(crt, false);
             rrt.anchorMin = new Vector2(0f, 0f);
             rrt.anchorMax = new Vector2(1f, 1f);
             rrt.offsetMin = rrt.offsetMax = Vector2.zero;
-            _red = go2.AddComponent<UnityEngine.UI.Image>();
+            _red = redGo.AddComponent<UnityEngine.UI.Image>();
             _red.raycastTarget = false;
             if (mat != null) _red.material = mat;
             _src = _root.AddComponent<AudioSource>();
@@ -186,7 +186,7 @@ internal class DeathScreen
         cam.rotation = Quaternion.LookRotation((_target + Vector3.up * 0.2f) - pos, Vector3.up);
 
         var rt = _root.transform;
-        var standard = GameBridge.HeadCam;
+        var headCam = GameBridge.HeadCam;
         if (Settings.DeathHeadLocked.Value)
         {
             // Head-locked: world-space canvas 0.9 in front of the head, its scale compensated
@@ -204,7 +204,7 @@ internal class DeathScreen
         else
         {
             // Otherwise: unparented, shown in screen space on the head camera when there is one.
-            if (standard != null)
+            if (headCam != null)
             {
                 // A screen-space canvas is placed by its camera, so any head parent left from
                 // head-locked mode is dropped. With no head camera, the canvas keeps whatever mode
@@ -212,10 +212,10 @@ internal class DeathScreen
                 if (rt.parent != null) rt.SetParent(null, false);
                 if (_canvas.renderMode != RenderMode.ScreenSpaceCamera) _canvas.renderMode = RenderMode.ScreenSpaceCamera;
                 var pc = _canvas.worldCamera;
-                if (pc == null || pc.GetInstanceID() != standard.GetInstanceID()) _canvas.worldCamera = standard;
+                if (pc == null || pc.GetInstanceID() != headCam.GetInstanceID()) _canvas.worldCamera = headCam;
                 // At least 0.3 and three times the near plane, so the near plane never clips the
                 // canvas.
-                _canvas.planeDistance = Mathf.Max(0.3f, standard.nearClipPlane * 3f);
+                _canvas.planeDistance = Mathf.Max(0.3f, headCam.nearClipPlane * 3f);
             }
         }
 

@@ -223,12 +223,12 @@ public class Hud
             _ammoPanel.sizeDelta = new Vector2(18f + labelW + 10f + magW + 6f + resW + 14f, PanelH);
         }
         // Scan-line overlays on both panels; Scan = 0 hides them.
-        var sc01 = new Color(0f, 0f, 0f, Mathf.Clamp01(s.Scan));
+        var scanColor = new Color(0f, 0f, 0f, Mathf.Clamp01(s.Scan));
         // Below 0.001 the Images are disabled outright rather than drawn fully transparent.
         bool scanOn = s.Scan > 0.001f;
-        _healthScan.color = sc01;
+        _healthScan.color = scanColor;
         _healthScan.enabled = scanOn;
-        _ammoScan.color = sc01;
+        _ammoScan.color = scanColor;
         _ammoScan.enabled = scanOn;
     }
 
