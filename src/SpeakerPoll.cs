@@ -8,7 +8,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace Hl2Hud
 {
-    /// <summary>Everything HudRenderer needs to draw one currently-talking player.</summary>
+    /// <summary>Everything VoiceOverlay and VoiceHeadIcons need to draw one currently-talking player.</summary>
     public class Speaker
     {
         /// <summary>
