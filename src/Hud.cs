@@ -139,24 +139,24 @@ public class Hud
 
         // Health panel: bottom-left corner.
         var hp = _healthPanel = Rt("HealthPanel", _canvasRt, V(0f, 0f), V(0f, 0f), V(Margin, Margin), V(HealthW, PanelH));
-        ImgSliced(hp, Sprites.Panel(PanelH, 10f, false), new Color(0f, 0f, 0f, 0.5f));
-        _healthLabel = Label(Rt("Label", hp, V(0f, 0f), V(0f, 0f), V(18f, 14f), V(110f, 24f)), _labelFont, 17, TextAnchor.LowerLeft, FontStyle.Bold);
+        ImgSliced(hp, Sprites.Panel(PanelH, 10f, false), new Color(0f, 0f, 0f, 0.5f), _mat);
+        _healthLabel = Label(Rt("Label", hp, V(0f, 0f), V(0f, 0f), V(18f, 14f), V(110f, 24f)), _labelFont, 17, TextAnchor.LowerLeft, FontStyle.Bold, _mat);
         _healthLabel.text = "HEALTH";
-        _healthNum = Label(Rt("Number", hp, V(1f, 0.5f), V(1f, 0.5f), V(-16f, 0f), V(110f, 90f)), _numFont, 62, TextAnchor.MiddleRight, FontStyle.Normal);
+        _healthNum = Label(Rt("Number", hp, V(1f, 0.5f), V(1f, 0.5f), V(-16f, 0f), V(110f, 90f)), _numFont, 62, TextAnchor.MiddleRight, FontStyle.Normal, _mat);
         // Added after the label and number, so as the later sibling the scan lines draw over them.
-        _healthScan = ImgSliced(Stretch("Scan", hp), Sprites.Panel(PanelH, 10f, true), new Color(0f, 0f, 0f, 0.3f));
+        _healthScan = ImgSliced(Stretch("Scan", hp), Sprites.Panel(PanelH, 10f, true), new Color(0f, 0f, 0f, 0.3f), _mat);
 
         // Ammo panel: bottom-right corner.
         var ap = _ammoPanel = Rt("AmmoPanel", _canvasRt, V(1f, 0f), V(1f, 0f), V(-Margin, Margin), V(220f, PanelH));
-        ImgSliced(ap, Sprites.Panel(PanelH, 10f, false), new Color(0f, 0f, 0f, 0.5f));
-        _ammoLabel = Label(Rt("Label", ap, V(0f, 0f), V(0f, 0f), V(18f, 14f), V(90f, 24f)), _labelFont, 17, TextAnchor.LowerLeft, FontStyle.Bold);
+        ImgSliced(ap, Sprites.Panel(PanelH, 10f, false), new Color(0f, 0f, 0f, 0.5f), _mat);
+        _ammoLabel = Label(Rt("Label", ap, V(0f, 0f), V(0f, 0f), V(18f, 14f), V(90f, 24f)), _labelFont, 17, TextAnchor.LowerLeft, FontStyle.Bold, _mat);
         _ammoLabel.text = "AMMO";
         // Tick overwrites this width and position every frame from the text widths.
         _ammoMagRt = Rt("Mag", ap, V(1f, 0.5f), V(1f, 0.5f), V(-70f, 0f), V(60f, 90f));
-        _ammoMag = Label(_ammoMagRt, _numFont, 62, TextAnchor.MiddleRight, FontStyle.Normal);
+        _ammoMag = Label(_ammoMagRt, _numFont, 62, TextAnchor.MiddleRight, FontStyle.Normal, _mat);
         _ammoResRt = Rt("Reserve", ap, V(1f, 0f), V(1f, 0f), V(-14f, 12f), V(50f, 44f));
-        _ammoReserve = Label(_ammoResRt, _numFont, 31, TextAnchor.LowerRight, FontStyle.Normal);
-        _ammoScan = ImgSliced(Stretch("Scan", ap), Sprites.Panel(PanelH, 10f, true), new Color(0f, 0f, 0f, 0.3f));
+        _ammoReserve = Label(_ammoResRt, _numFont, 31, TextAnchor.LowerRight, FontStyle.Normal, _mat);
+        _ammoScan = ImgSliced(Stretch("Scan", ap), Sprites.Panel(PanelH, 10f, true), new Color(0f, 0f, 0f, 0.3f), _mat);
     }
 
     /// <summary>Parents the canvas to the head at the given forward distance. The head's
@@ -262,27 +262,24 @@ public class Hud
     }
 
     // 9-sliced Image: resizing the panel keeps the rounded corners crisp instead of stretching them.
-    private Image ImgSliced(RectTransform rt, Sprite sprite, Color c)
+    internal static Image ImgSliced(RectTransform rt, Sprite sprite, Color c, Material mat)
     {
-        var img = Img(rt, sprite, c);
+        var img = Img(rt, sprite, c, mat);
         img.type = Image.Type.Sliced;
         return img;
     }
 
-    private Image Img(RectTransform rt, Sprite sprite, Color c)
+    internal static Image Img(RectTransform rt, Sprite sprite, Color c, Material mat)
     {
-        var img = rt.gameObject.AddComponent<Image>();
+        var img = Graphic<Image>(rt, mat);
         img.sprite = sprite;
         img.color = c;
-        // HUD graphics take no pointer events.
-        img.raycastTarget = false;
-        if (_mat != null) img.material = _mat;
         return img;
     }
 
-    private Text Label(RectTransform rt, Font font, int size, TextAnchor anchor, FontStyle style)
+    internal static Text Label(RectTransform rt, Font font, int size, TextAnchor anchor, FontStyle style, Material mat)
     {
-        var t = rt.gameObject.AddComponent<Text>();
+        var t = Graphic<Text>(rt, mat);
         t.font = font;
         t.fontSize = size;
         t.fontStyle = style;
@@ -292,8 +289,16 @@ public class Hud
         // and preferredWidth can exceed it.
         t.horizontalOverflow = HorizontalWrapMode.Overflow;
         t.verticalOverflow = VerticalWrapMode.Overflow;
-        t.raycastTarget = false;
-        if (_mat != null) t.material = _mat;
         return t;
+    }
+
+    // HUD graphics take no pointer events, and draw on top of the scene when the overlay material
+    // exists.
+    internal static T Graphic<T>(RectTransform rt, Material mat) where T : Graphic, new()
+    {
+        var g = rt.gameObject.AddComponent<T>();
+        g.raycastTarget = false;
+        if (mat != null) g.material = mat;
+        return g;
     }
 }

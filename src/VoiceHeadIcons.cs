@@ -73,10 +73,8 @@ internal class VoiceHeadIcons
         canvas.sortingOrder = 150;
         go.GetComponent<RectTransform>().sizeDelta = new Vector2(Px, Px);
         var ic = new Icon { Go = go };
-        ic.Avatar = VoiceOverlay.Graphic<RawImage>(Hud.Stretch("Avatar", go.transform), _mat);
-        ic.Mark = VoiceOverlay.Graphic<Image>(Hud.Stretch("Mark", go.transform), _mat);
-        ic.Mark.sprite = Sprites.Panel(Px * 0.6f, Px * 0.3f, false);
-        ic.Mark.color = Hud.Yellow;
+        ic.Avatar = Hud.Graphic<RawImage>(Hud.Stretch("Avatar", go.transform), _mat);
+        ic.Mark = Hud.Img(Hud.Stretch("Mark", go.transform), Sprites.Panel(Px * 0.6f, Px * 0.3f, false), Hud.Yellow, _mat);
         return ic;
     }
 }

@@ -100,32 +100,15 @@ internal class VoiceOverlay
         var row = new Row();
         row.Rt = Hud.Rt("VoiceRow" + index, _canvasRt, new(0f, 0f), new(0f, 0f), new(BaseX, BaseY), new(RowW, RowH));
         row.Go = row.Rt.gameObject;
-        row.Panel = Graphic<Image>(row.Rt, _mat);
-        row.Panel.sprite = Sprites.Panel(RowH, 8f, false);
-        row.Panel.type = Image.Type.Sliced;
-        row.Icon = Graphic<RawImage>(Hud.Rt("Icon", row.Rt, new(0f, 0.5f), new(0f, 0.5f), new(6f, 0f), new(32f, 32f)), _mat);
-        var name = row.Name = Graphic<Text>(Hud.Rt("Name", row.Rt, new(0f, 0.5f), new(0f, 0.5f), new(46f, 0f), new(140f, RowH)), _mat);
-        name.font = _font;
-        name.fontSize = 18;
-        name.fontStyle = FontStyle.Bold;
-        name.alignment = TextAnchor.MiddleLeft;
-        name.color = Hud.Yellow;
-        name.horizontalOverflow = HorizontalWrapMode.Overflow;
-        name.verticalOverflow = VerticalWrapMode.Overflow;
+        row.Panel = Hud.ImgSliced(row.Rt, Sprites.Panel(RowH, 8f, false), new Color(0f, 0f, 0f, 0.5f), _mat);
+        row.Icon = Hud.Graphic<RawImage>(Hud.Rt("Icon", row.Rt, new(0f, 0.5f), new(0f, 0.5f), new(6f, 0f), new(32f, 32f)), _mat);
+        row.Name = Hud.Label(Hud.Rt("Name", row.Rt, new(0f, 0.5f), new(0f, 0.5f), new(46f, 0f), new(140f, RowH)),
+                             _font, 18, TextAnchor.MiddleLeft, FontStyle.Bold, _mat);
         for (int b = 0; b < row.Bars.Length; b++)
         {
             float x = RowW - 14f - (b + 1) * BarW - b * 3f;
-            row.Bars[b] = Graphic<Image>(Hud.Rt("Band" + b, row.Rt, new(0f, 0f), new(0f, 0f), new(x, 8f), new(BarW, 4f)), _mat);
+            row.Bars[b] = Hud.Img(Hud.Rt("Band" + b, row.Rt, new(0f, 0f), new(0f, 0f), new(x, 8f), new(BarW, 4f)), null, Dim, _mat);
         }
         return row;
-    }
-
-    // Overlay graphics take no pointer events and draw on top when the material exists.
-    internal static T Graphic<T>(RectTransform rt, Material mat) where T : Graphic, new()
-    {
-        var g = rt.gameObject.AddComponent<T>();
-        g.raycastTarget = false;
-        if (mat != null) g.material = mat;
-        return g;
     }
 }
