@@ -171,7 +171,7 @@ internal static class Program
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void Talk(byte id, string name, float amp, float hz)
     {
-        var np = NetworkPlayer.Players.FirstOrDefault(p => !p.PlayerID.IsMe && p.PlayerID.SmallID == id);
+        var np = Remote(id);
         if (np == null)
         {
             var head = new GameObject("RemoteHead" + id);
@@ -206,8 +206,9 @@ internal static class Program
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void Hush(byte id) =>
-        (NetworkPlayer.Players.FirstOrDefault(p => !p.PlayerID.IsMe && p.PlayerID.SmallID == id)
-         ?? throw new ArgumentException($"player {id} has not talked")).VoiceSource.VoiceSource.ReceivingInput = false;
+        (Remote(id) ?? throw new ArgumentException($"player {id} has not talked")).VoiceSource.VoiceSource.ReceivingInput = false;
+
+    private static NetworkPlayer Remote(byte id) => NetworkPlayer.Players.FirstOrDefault(p => !p.PlayerID.IsMe && p.PlayerID.SmallID == id);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void Self(float amp)
