@@ -2,6 +2,7 @@
 // UnityEngine.UI): they keep what is set on them and draw or play nothing. Only the members
 // Hl2Hud and the example host call.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -102,13 +103,14 @@ namespace UnityEngine
 
         /// <summary>Always a font, as Unity's; it has glyphs only when this machine has a font file of
         /// that name.</summary>
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size)
-        {
-            string[] dirs = { "/usr/share/fonts", "/usr/local/share/fonts", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fonts") };
-            bool found = dirs.Where(Directory.Exists).SelectMany(d => Directory.EnumerateFiles(d, "*", SearchOption.AllDirectories))
-                             .Any(f => string.Equals(Path.GetFileNameWithoutExtension(f), fontname, StringComparison.OrdinalIgnoreCase));
-            return new Font { name = fontname, _hasGlyphs = found };
-        }
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) =>
+            new() { name = fontname, _hasGlyphs = OsFonts.Value.Contains(fontname) };
+
+        /// <summary>The machine's font file names, read once.</summary>
+        private static readonly Lazy<HashSet<string>> OsFonts = new(() => new HashSet<string>(
+            new[] { "/usr/share/fonts", "/usr/local/share/fonts", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fonts") }
+                .Where(Directory.Exists).SelectMany(d => Directory.EnumerateFiles(d, "*", SearchOption.AllDirectories))
+                .Select(Path.GetFileNameWithoutExtension), StringComparer.OrdinalIgnoreCase));
 
         internal static Font Builtin(string name) => new() { name = name, _hasGlyphs = true };
     }
